@@ -310,7 +310,9 @@ namespace MiteRel
                 ecms.Decode(encodedCmsByte);
 
                 //Decrypting message which is enveloped with current user certificate
-                ecms.Decrypt(ecms.RecipientInfos[0]);
+                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadOnly);
+                ecms.Decrypt(ecms.RecipientInfos[0], store.Certificates);
 
                 return System.Text.Encoding.UTF8.GetString(ecms.ContentInfo.Content);
             }
