@@ -1911,8 +1911,7 @@ namespace MiteRel
 
         private X509Certificate2 ConvertCertToCert2(X509Certificate cert)
         {
-            X509Certificate2 x509 = new X509Certificate2();
-            x509.Import(cert.GetRawCertData());
+            X509Certificate2 x509 = new X509Certificate2(cert.GetRawCertData());
 
             return x509;
         }
