@@ -867,9 +867,11 @@ namespace MiteRel
                 if (reference.Uri == null)
                 {
                     Type type = typeof(System.Security.Cryptography.Xml.Reference);
-                    FieldInfo refTargetFI = type.GetField("m_refTarget", BindingFlags.Instance | BindingFlags.NonPublic);
+                    FieldInfo refTargetFI = type.GetField("m_refTarget", BindingFlags.Instance | BindingFlags.NonPublic)
+                        ?? type.GetField("_refTarget", BindingFlags.Instance | BindingFlags.NonPublic);
                     refTargetFI.SetValue(reference, xmlElem);
-                    FieldInfo refTargetTypeFI = type.GetField("m_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic);
+                    FieldInfo refTargetTypeFI = type.GetField("m_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic)
+                        ?? type.GetField("_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic);
                     var refTargetTypeType = type.Assembly.GetType("System.Security.Cryptography.Xml.ReferenceTargetType");
                     refTargetTypeFI.SetValue(reference, Enum.ToObject(refTargetTypeType, 1));
                 }
@@ -1479,9 +1481,11 @@ namespace MiteRel
                 if (reference.Uri == null)
                 {
                     Type type = typeof(System.Security.Cryptography.Xml.Reference);
-                    FieldInfo refTargetFI = type.GetField("m_refTarget", BindingFlags.Instance | BindingFlags.NonPublic);
+                    FieldInfo refTargetFI = type.GetField("m_refTarget", BindingFlags.Instance | BindingFlags.NonPublic)
+                        ?? type.GetField("_refTarget", BindingFlags.Instance | BindingFlags.NonPublic);
                     refTargetFI.SetValue(reference, pydNode);
-                    FieldInfo refTargetTypeFI = type.GetField("m_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic);
+                    FieldInfo refTargetTypeFI = type.GetField("m_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic)
+                        ?? type.GetField("_refTargetType", BindingFlags.Instance | BindingFlags.NonPublic);
                     var refTargetTypeType = type.Assembly.GetType("System.Security.Cryptography.Xml.ReferenceTargetType");
                     refTargetTypeFI.SetValue(reference, Enum.ToObject(refTargetTypeType, 1));
                 }
