@@ -52,12 +52,11 @@ namespace MiteRel
             RSACryptoServiceProvider csp = key as RSACryptoServiceProvider;
             if (csp == null) return key;
 
-            RSACryptoServiceProvider aesCsp;
             if (csp.PublicOnly)
             {
-                aesCsp = new RSACryptoServiceProvider();
-                aesCsp.ImportParameters(csp.ExportParameters(false));
-                return aesCsp;
+                RSACryptoServiceProvider publicKey = new RSACryptoServiceProvider();
+                publicKey.ImportParameters(csp.ExportParameters(false));
+                return publicKey;
             }
 
             CspKeyContainerInfo info = csp.CspKeyContainerInfo;
