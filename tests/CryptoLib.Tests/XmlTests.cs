@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using Xunit;
@@ -33,7 +34,9 @@ namespace MiteRel.Tests
             Assert.Equal("verified", result.Result);
             Assert.Equal(Pki.Issuer, result.Issuer);
             Assert.Equal(Pki.Serial, result.SerialNumber);
-            Assert.Equal(new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(Pki.Cert("signer"))).NotAfter, result.ValidTo);
+            X509Certificate2 signer = new X509Certificate2(Convert.FromBase64String(Pki.Cert("signer")));
+            Assert.Equal(signer.NotBefore, result.ValidFrom);
+            Assert.Equal(signer.NotAfter, result.ValidTo);
 
             Assert.Equal("not verified", lib.VerifyXmlDocument(signed.Replace(">100.00<", ">900.00<"), "Document"));
             XmlNode signingTime = doc.GetElementsByTagName("SigningTime", "http://uri.etsi.org/01903/v1.3.2#")[0];
