@@ -1394,7 +1394,7 @@ namespace MiteRel
                     if (dataPduNode.NodeType == XmlNodeType.Element)
                     {
                         string dataXml = dataPduNode.InnerXml;
-                        XadesVerificationResult verRes = VerifyXmlDocumentEx(dataXml, "Document");
+                        XadesVerificationResult verRes = VerifyXmlDocumentEx(dataXml, "Document", ldapServer, ldapPort, ldapCertSearchDN, ldapUser, ldapPassword);
                         res.DataPduVerificationResult.Add(verRes);
 
                     }

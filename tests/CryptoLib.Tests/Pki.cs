@@ -21,5 +21,21 @@ namespace MiteRel.Tests
         {
             return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Folder, "pki", name + ".cer")));
         }
+
+        // Runs the test with a changed QuavoTec.xml, then puts the file back
+        public static void WithConfig(string from, string to, Action test)
+        {
+            string configFile = Path.Combine(Folder, "QuavoTec.xml");
+            string config = File.ReadAllText(configFile);
+            try
+            {
+                File.WriteAllText(configFile, config.Replace(from, to));
+                test();
+            }
+            finally
+            {
+                File.WriteAllText(configFile, config);
+            }
+        }
     }
 }

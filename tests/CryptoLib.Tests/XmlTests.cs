@@ -75,7 +75,9 @@ namespace MiteRel.Tests
         [Fact]
         public void Head002SignedByCerIdNeedsApplSpcfcInf()
         {
-            Assert.Equal("verified", lib.VerifyHead002(lib.SignHead002(Head002, "1"), "localhost", "10389", "cn=Certificates", "", ""));
+            // the DataPDUs too are checked with the server given, not with the one of QuavoTec.xml
+            Pki.WithConfig("<ldapPort>10389<", "<ldapPort>1<", () =>
+                Assert.Equal("verified", lib.VerifyHead002(lib.SignHead002(Head002, "1"), "localhost", "10389", "cn=Certificates", "", "")));
 
             Exception missing = Assert.Throws<Exception>(() => lib.SignHead002(Head002.Replace("ApplSpcfcInf", "Other"), "1"));
             Assert.Equal("ApplSpcfcInf node does not exists !", missing.Message);
