@@ -151,6 +151,8 @@ namespace MiteRel
 
             X509Certificate cerX509 = GetCertificateX509(config.ldapServer, config.ldapPort, config.ldapCertSearchDN, config.ldapUser, config.ldapPassword, issuerSerial.IssuerName, issuerSerial.SerialNumber.ToLower());
 
+            if (cerX509 == null) return "not verified";
+
             X509Certificate2 cerX509Cer = ConvertCertToCert2(cerX509);
 
             X509Certificate2Collection cerX509CerColl = new X509Certificate2Collection(cerX509Cer);
@@ -1064,6 +1066,8 @@ namespace MiteRel
             string signerSerialNumber = issuerSerial.SerialNumber.ToLower();
 
             X509Certificate cerX509 = GetCertificateX509(ldapServer, ldapPort, ldapCertSearchDn, ldapUser, ldapPassword, signerIssuer, signerSerialNumber);
+
+            if (cerX509 == null) return "not verified: Sertifikat LDAP direktoriyasında tapılmadı";
 
             X509Certificate2 cerX509Cer = ConvertCertToCert2(cerX509);
 

@@ -29,6 +29,9 @@ namespace MiteRel.Tests
             Assert.Equal("verified", lib.VerifyData("payment 100.00", signature));
             Assert.Equal("not verified", lib.VerifyData("payment 900.00", signature));
             Assert.Equal("verified", lib.VerifyData("payment 100.00", signature, Server, Port, SearchDn, User, Password));
+            // the signer is not below the CA's entry
+            Pki.WithConfig(">cn=Certificates<", ">cn=Test CA,cn=Certificates<",
+                () => Assert.Equal("not verified", lib.VerifyData("payment 100.00", signature)));
         }
 
         [Fact]
@@ -38,6 +41,8 @@ namespace MiteRel.Tests
 
             Assert.Equal("verified", lib.VerifyTransportData("Ödəniş 100 ₼", signature));
             Assert.StartsWith("not verified: ", lib.VerifyTransportData("Ödəniş 900 ₼", signature, Server, Port, SearchDn, "", ""));
+            Assert.Equal("not verified: Sertifikat LDAP direktoriyasında tapılmadı",
+                lib.VerifyTransportData("Ödəniş 100 ₼", signature, Server, Port, "cn=Test CA," + SearchDn, "", ""));
         }
 
         [Fact]
