@@ -650,7 +650,7 @@ namespace MiteRel
             signatureKeyInfoReference.AddTransform(new System.Security.Cryptography.Xml.XmlDsigExcC14NTransform());
 
 
-            signedDataReference.DigestMethod = GetDigestMethodByHashOID(hashOID);
+            signatureKeyInfoReference.DigestMethod = GetDigestMethodByHashOID(hashOID);
 
             signedXml.AddReference(signatureKeyInfoReference);
 
@@ -1248,7 +1248,7 @@ namespace MiteRel
             signatureKeyInfoReference.AddTransform(new System.Security.Cryptography.Xml.XmlDsigExcC14NTransform());
 
 
-            signedDataReference.DigestMethod = GetDigestMethodByHashOID(hashOID);
+            signatureKeyInfoReference.DigestMethod = GetDigestMethodByHashOID(hashOID);
 
             signedXml.AddReference(signatureKeyInfoReference);
 
