@@ -1,4 +1,3 @@
-using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -48,20 +47,18 @@ namespace MiteRel.Tests
         [Fact]
         public void SavedSearchResultIsKeptInTheStoreAndReadFromThere()
         {
-            string configFile = Path.Combine(Pki.Folder, "QuavoTec.xml");
-            string config = File.ReadAllText(configFile);
             RemoveFromMyStore(Pki.CaSerial);
             try
             {
-                File.WriteAllText(configFile, config.Replace("<saveLdapSearchResult>0<", "<saveLdapSearchResult>1<"));
-
-                Assert.Equal(Pki.Cert("ca"), lib.GetCertificate(Pki.Issuer, Pki.CaSerial, "1"));
-                // no directory listens on port 1: the certificate comes from the store
-                Assert.Equal(Pki.Cert("ca"), lib.GetCertificate(Server, "1", SearchDn, "", "", Pki.Issuer, Pki.CaSerial));
+                Pki.WithConfig("<saveLdapSearchResult>0<", "<saveLdapSearchResult>1<", () =>
+                {
+                    Assert.Equal(Pki.Cert("ca"), lib.GetCertificate(Pki.Issuer, Pki.CaSerial, "1"));
+                    // no directory listens on port 1: the certificate comes from the store
+                    Assert.Equal(Pki.Cert("ca"), lib.GetCertificate(Server, "1", SearchDn, "", "", Pki.Issuer, Pki.CaSerial));
+                });
             }
             finally
             {
-                File.WriteAllText(configFile, config);
                 RemoveFromMyStore(Pki.CaSerial);
             }
         }
