@@ -562,12 +562,10 @@ namespace MiteRel
 
             XmlNode xmlElem = nodeList[0];
 
-            string xmlElemInnerXml = xmlElem.OuterXml;
-
             XmlDocument docForInnerXml = new XmlDocument();
             docForInnerXml.PreserveWhitespace = true;
 
-            docForInnerXml.LoadXml(xmlElemInnerXml);
+            docForInnerXml.LoadXml(xmlElem.OuterXml);
 
             if (signingCert == null)
             {
@@ -636,10 +634,7 @@ namespace MiteRel
             KeyInfo keyInfo = new KeyInfo();
             keyInfo.Id = "_" + System.Guid.NewGuid().ToString();
             KeyInfoX509Data keyInfoX509Data = new KeyInfoX509Data();
-            X509IssuerSerial issuerSerial = new X509IssuerSerial();
-            issuerSerial.IssuerName = signingCert.Issuer.ToString();
-            issuerSerial.SerialNumber = signingCert.SerialNumber;
-            keyInfoX509Data.AddIssuerSerial(issuerSerial.IssuerName, issuerSerial.SerialNumber);
+            keyInfoX509Data.AddIssuerSerial(signingCert.Issuer, signingCert.SerialNumber);
             keyInfo.AddClause(keyInfoX509Data);
             signedXml.KeyInfo = keyInfo;
 
@@ -661,8 +656,7 @@ namespace MiteRel
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 
 
-            AsymmetricAlgorithm asymmetricKey = signingKey;
-            signedXml.SignedInfo.SignatureMethod = GetSignatureMethodByHashOID(asymmetricKey, hashOID);
+            signedXml.SignedInfo.SignatureMethod = GetSignatureMethodByHashOID(signingKey, hashOID);
 
 
 
@@ -788,12 +782,10 @@ namespace MiteRel
 
             XmlNode xmlElem = nodeList[0];
 
-            string xmlElemInnerXml = xmlElem.OuterXml;
-
 
             XmlDocument docForInnerXml = new XmlDocument();
             docForInnerXml.PreserveWhitespace = true;
-            docForInnerXml.LoadXml(xmlElemInnerXml);
+            docForInnerXml.LoadXml(xmlElem.OuterXml);
 
 
             XmlNodeList nList = doc.GetElementsByTagName("Signature");
@@ -1174,12 +1166,10 @@ namespace MiteRel
 
 
 
-            string xmlElemInnerXml = pydNode.OuterXml;
-
             XmlDocument docForInnerXml = new XmlDocument();
             docForInnerXml.PreserveWhitespace = true;
 
-            docForInnerXml.LoadXml(xmlElemInnerXml);
+            docForInnerXml.LoadXml(pydNode.OuterXml);
 
 
             XadesSignedXml signedXml = new XadesSignedXml(docForInnerXml);
@@ -1234,10 +1224,7 @@ namespace MiteRel
             KeyInfo keyInfo = new KeyInfo();
             keyInfo.Id = "_" + System.Guid.NewGuid().ToString();
             KeyInfoX509Data keyInfoX509Data = new KeyInfoX509Data();
-            X509IssuerSerial issuerSerial = new X509IssuerSerial();
-            issuerSerial.IssuerName = signingCert.Issuer.ToString();
-            issuerSerial.SerialNumber = signingCert.SerialNumber;
-            keyInfoX509Data.AddIssuerSerial(issuerSerial.IssuerName, issuerSerial.SerialNumber);
+            keyInfoX509Data.AddIssuerSerial(signingCert.Issuer, signingCert.SerialNumber);
             keyInfo.AddClause(keyInfoX509Data);
             signedXml.KeyInfo = keyInfo;
 
@@ -1259,8 +1246,7 @@ namespace MiteRel
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 
 
-            AsymmetricAlgorithm asymmetricKey = signingKey;
-            signedXml.SignedInfo.SignatureMethod = GetSignatureMethodByHashOID(asymmetricKey, hashOID);
+            signedXml.SignedInfo.SignatureMethod = GetSignatureMethodByHashOID(signingKey, hashOID);
 
 
 
@@ -1406,11 +1392,9 @@ namespace MiteRel
 
             }
 
-            string xmlElemInnerXml = pydNode.OuterXml;
-
             XmlDocument docForInnerXml = new XmlDocument();
             docForInnerXml.PreserveWhitespace = true;
-            docForInnerXml.LoadXml(xmlElemInnerXml);
+            docForInnerXml.LoadXml(pydNode.OuterXml);
 
 
 
@@ -1430,10 +1414,8 @@ namespace MiteRel
             if (nodeSgntr == null) throw new Exception("Sənədin ümumi imzası mövcud deyil");
 
 
-            string nodeSgntr_OuterXml = nodeSgntr.InnerXml;
-
             XmlDocument docNodeSgntr = new XmlDocument();
-            docNodeSgntr.LoadXml(nodeSgntr_OuterXml);
+            docNodeSgntr.LoadXml(nodeSgntr.InnerXml);
 
 
 
