@@ -1788,11 +1788,10 @@ namespace MiteRel
 
         private static X509Certificate2 GetCertificateFromStore(string issuer, string serialNumber)
         {
-            X509Store x509rootStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            x509rootStore.Open(OpenFlags.ReadOnly);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
 
-            X509Certificate2Enumerator certEnum;
-            certEnum = x509rootStore.Certificates.GetEnumerator();
+            X509Certificate2Enumerator certEnum = store.Certificates.GetEnumerator();
             
 
             while (certEnum.MoveNext())
@@ -1811,21 +1810,21 @@ namespace MiteRel
         {
             X509Certificate2 cer2 = ConvertCertToCert2(cer);
 
-            X509Store x509rootStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            x509rootStore.Open(OpenFlags.ReadWrite);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
 
-            x509rootStore.Add(cer2);
-            x509rootStore.Close();
+            store.Add(cer2);
+            store.Close();
         }
 
         private void InstallCertificateToStore(X509Certificate2 cert)
         {
 
-            X509Store x509rootStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            x509rootStore.Open(OpenFlags.ReadWrite);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
 
-            x509rootStore.Add(cert);
-            x509rootStore.Close();
+            store.Add(cert);
+            store.Close();
         }
        
 
