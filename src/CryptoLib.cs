@@ -35,7 +35,7 @@ namespace MiteRel
             // create CMS
             ContentInfo contentInfo = new ContentInfo(inputdata);
 
-            bool detachedCms = ((detached == 0) ? true : false);
+            bool detachedCms = detached == 0;
 
             SignedCms cms = new SignedCms(contentInfo, detachedCms);
 
@@ -495,7 +495,6 @@ namespace MiteRel
         public Byte[] Normalize(string elem)
         {
             StringBuilder b = new StringBuilder();
-            b.Length = 0;
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(elem);
@@ -900,7 +899,7 @@ namespace MiteRel
             // create CMS
             ContentInfo contentInfo = new ContentInfo(inputData);
 
-            bool detachedCms = ((detached == 0) ? true : false);
+            bool detachedCms = detached == 0;
 
             SignedCms cms = new SignedCms(contentInfo, detachedCms);
 
